@@ -29,8 +29,6 @@ namespace RenlaNix.Tests
             Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Root, "local"));
         }
 
-        public string LocalAppData { get { return Path.Combine(Root, "local"); } }
-
         // Remembers a value as it is now, and the first key on its path that doesn't exist yet.
         public void Keep(RegistryHive hive, string key, string name)
         {
