@@ -16,9 +16,10 @@ namespace RenlaNix
             };
             using (var p = Process.Start(psi))
             {
-                // Reads all of stdout, then all of stderr. The result is stdout followed by
-                // stderr.
-                string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                // Stderr is read alongside stdout, so a full stderr pipe can't stall the child.
+                // The result is stdout followed by stderr.
+                var error = p.StandardError.ReadToEndAsync();
+                string output = p.StandardOutput.ReadToEnd() + error.Result;
                 // The exit code is not checked. Only the output text is returned.
                 p.WaitForExit(30000);
                 return output;
