@@ -927,9 +927,9 @@ namespace RenlaNix
 
             SetBusy(true);
             long freed = await CleanCore(chosen);
-            SetBusy(false);
             // A rescan after cleaning refreshes the sizes and the score.
             await ScanCleaner();
+            SetBusy(false);
             await ShowDialog("Cleaned up", "Freed " + Fmt.Bytes(freed) + ". Anything left was in use by an open program.", "Done", false);
         }
 
@@ -1051,8 +1051,8 @@ namespace RenlaNix
             await Task.Run((Func<string>)(() => Proc.Run("ipconfig", "/flushdns")));
             Log("Freed " + Fmt.Bytes(trimmed) + " of RAM and flushed DNS");
 
-            SetBusy(false);
             await ScanCleaner();
+            SetBusy(false);
             UpdateScore();
             await ShowDialog("Optimization complete", "Turned on " + tweakResult.Item1 + " tweak" + (tweakResult.Item1 == 1 ? "" : "s") + ", cleaned " + Fmt.Bytes(freed) + " of junk and freed " + Fmt.Bytes(trimmed) + " of RAM." +
                 (tweakResult.Item2 ? "\n\nRestart your PC to finish applying everything." : ""), "Done", false);
