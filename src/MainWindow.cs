@@ -891,7 +891,7 @@ namespace RenlaNix
             {
                 cleanSizes[t].Text = "...";
                 // Targets are scanned one at a time so each size appears as soon as it is known.
-                await Task.Run((Action)(() => Cleaner.Scan(t)));
+                await Task.Run(() => Cleaner.Scan(t));
                 cleanSizes[t].Text = Fmt.Bytes(t.Size);
                 // Targets over 50 MB are highlighted.
                 cleanSizes[t].Foreground = t.Size > 50 * 1048576 ? Brush("#2dc6ff") : Brush("#ffffff");
@@ -938,7 +938,7 @@ namespace RenlaNix
             if (busy) return;
             SetBusy(true);
             SetStatus("Freeing memory...", true);
-            long freed = await Task.Run((Func<long>)(() => Memory.Trim()));
+            long freed = await Task.Run(() => Memory.Trim());
             SetBusy(false);
             F<TextBlock>("TrimDesc").Text = "Freed " + Fmt.Bytes(freed) + " of RAM just now.";
             Log("Freed " + Fmt.Bytes(freed) + " of RAM");
@@ -950,7 +950,7 @@ namespace RenlaNix
             if (busy) return;
             SetBusy(true);
             SetStatus("Flushing DNS...", true);
-            await Task.Run((Func<string>)(() => Proc.Run("ipconfig", "/flushdns")));
+            await Task.Run(() => Proc.Run("ipconfig", "/flushdns"));
             SetBusy(false);
             F<TextBlock>("DnsDesc").Text = "DNS cache cleared just now.";
             Log("Flushed DNS cache");
@@ -1014,7 +1014,7 @@ namespace RenlaNix
                 SetBusy(true);
             }
             SetStatus("Creating restore point...", true);
-            string msg = await Task.Run((Func<string>)(() => RestorePoint.Create("RenlaNix")));
+            string msg = await Task.Run(() => RestorePoint.Create("RenlaNix"));
             if (msg == null) Log("Created a restore point"); else Log(msg, true);
             if (standalone)
             {
@@ -1047,8 +1047,8 @@ namespace RenlaNix
             long freed = await CleanCore(junk);
 
             SetStatus("Freeing memory...", true);
-            long trimmed = await Task.Run((Func<long>)(() => Memory.Trim()));
-            await Task.Run((Func<string>)(() => Proc.Run("ipconfig", "/flushdns")));
+            long trimmed = await Task.Run(() => Memory.Trim());
+            await Task.Run(() => Proc.Run("ipconfig", "/flushdns"));
             Log("Freed " + Fmt.Bytes(trimmed) + " of RAM and flushed DNS");
 
             await ScanCleaner();
