@@ -421,7 +421,7 @@ namespace RenlaNix
             StateChanged += (s, e) =>
             {
                 var max = WindowState == WindowState.Maximized;
-                ((Border)root).Margin = max ? new Thickness(7) : new Thickness(0);
+                root.Margin = max ? new Thickness(7) : new Thickness(0);
                 F<Button>("BtnMax").Content = max ? "\uE923" : "\uE922";
             };
         }
